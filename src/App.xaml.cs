@@ -75,7 +75,7 @@ namespace SolriTor
         private static extern bool UnhookWinEvent(IntPtr hWinEventHook);
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern IntPtr GetForegroundWindow();
+        internal static extern IntPtr GetForegroundWindow();
 
         [DllImport("user32.dll")]
         private static extern bool SetForegroundWindow(IntPtr hWnd);
@@ -440,9 +440,8 @@ namespace SolriTor
             {
                 //check for a new day in case the user is running over a full day
                 DateTime startTime = DateTime.Now;
-                // The condition holds only during second 9 past midnight. With a 2-second interval
-                // the tick can fall outside that second and miss it.
-                if (startTime.Hour == 0 && startTime.Minute == 0 && startTime.Second == 9) //run around midnight
+                // Today's counts are dated; once the date has passed, a new day starts at zero.
+                if (GlobalData._opens.Date != startTime.Date)
                 {
                     GlobalData.LodayTodayOpens();
                 }
@@ -724,7 +723,7 @@ namespace SolriTor
             }
         }
 
-        private static string GetProcessNameFromHandle(IntPtr hWnd)
+        internal static string GetProcessNameFromHandle(IntPtr hWnd)
         {
             GetWindowThreadProcessId(hWnd, out uint pid);
             if (pid == 0)

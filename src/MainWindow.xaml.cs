@@ -18,6 +18,7 @@ using SolriTor.Settings;
 using SolriTor.Models;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO.Compression;
 
 namespace SolriTor
 {

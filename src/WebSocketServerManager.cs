@@ -162,7 +162,7 @@ namespace SolriTor
                                 string domain = App.ExtractDomain(message.Url);
 
 
-                                bool value = IsIdUnlocked(message.Url);
+                                bool value = IsIdUnlocked(domain);
 
                                 if (value)
                                 {

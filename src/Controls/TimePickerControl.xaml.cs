@@ -153,16 +153,18 @@ namespace SolriTor.Controls
 
         private void HourBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            // Typed values are clamped here but the Hour property is not updated, so a binding
-            // only sees changes that come from stepping.
+            // Typed values are clamped here and written to the Hour property, so a binding sees
+            // them as well as the changes that come from stepping.
             int h = Math.Min(23, Math.Max(0, Parse(HourBox.Text)));
             HourBox.Text = h.ToString("D2");
+            Hour = h;
         }
 
         private void MinuteBox_LostFocus(object sender, RoutedEventArgs e)
         {
             int m = Math.Min(59, Math.Max(0, Parse(MinuteBox.Text)));
             MinuteBox.Text = m.ToString("D2");
+            Minute = m;
         }
 
         private int Parse(string text)

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using SolriTor.Controls;
+using SolriTor.Global;
+using SolriTor.Models;
+
+namespace SolriTor.PauseShield
+{
+    /// <summary>
+    /// Edits one pause group. Without a group it is the placeholder shown before one is selected.
+    /// </summary>
+    public partial class PauseShieldDetailsView : UserControl
+    {
+        private readonly int nIndex;
+        private readonly MainWindow mainWindow;
+        private readonly PauseShieldInstance group;
+
+        public PauseShieldDetailsView()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Edits the group at nGroupIndex of GlobalData.PauseShieldInstances; the caller sets that
+        /// group as DataContext.
+        /// </summary>
+        public PauseShieldDetailsView(int nGroupIndex, MainWindow window)
+        {
+            InitializeComponent();
+            nIndex = nGroupIndex;
+            mainWindow = window;
+            group = GlobalData.PauseShieldInstances[nGroupIndex];
+            PlaceholderText.Visibility = Visibility.Collapsed;
+            EditorPanel.Visibility = Visibility.Visible;
+
+            PauseTimeCombo.ItemsSource = GlobalData.PauseTimes.Select(nSeconds => new TimeOption { Seconds = nSeconds }).ToList();
+            UnlockTimeCombo.ItemsSource = GlobalData.UnlockTimesMinutes.Select(nSeconds => new TimeOption { Seconds = nSeconds }).ToList();
+            DailyOpenGoalCombo.ItemsSource = GlobalData.openGoalsList;
+            PauseMessageCombo.ItemsSource = GlobalData.PauseShieldMessage;
+
+            // The group's own apps come first, checked; the scan may not have finished yet.
+            List<InstalledApp> otherApps = (GlobalData.installedApps ?? new List<InstalledApp>())
+                .Where(app => !group.BlockedAppInfo.Any(blocked => string.Equals(blocked.MainExePath, app.MainExePath, StringComparison.OrdinalIgnoreCase)))
+                .ToList();
+            foreach (InstalledApp app in group.BlockedAppInfo)
+            {
+                app.IsSelected = true;
+            }
+            foreach (InstalledApp app in otherApps)
+            {
+                app.IsSelected = false;
+            }
+            AppList.ItemsSource = group.BlockedAppInfo.Concat(otherApps).ToList();
+
+            ScheduleInterval interval = group.ScheduleBucket[0].Intervals[0];
+            StartTimePicker.Hour = interval.StartTime.Hour;
+            StartTimePicker.Minute = interval.StartTime.Minute;
+            EndTimePicker.Hour = interval.EndTime.Hour;
+            EndTimePicker.Minute = interval.EndTime.Minute;
+            foreach (TimePickerControl picker in new[] { StartTimePicker, EndTimePicker })
+            {
+                DependencyPropertyDescriptor.FromProperty(TimePickerControl.HourProperty, typeof(TimePickerControl)).AddValueChanged(picker, TimePicker_ValueChanged);
+                DependencyPropertyDescriptor.FromProperty(TimePickerControl.MinuteProperty, typeof(TimePickerControl)).AddValueChanged(picker, TimePicker_ValueChanged);
+            }
+        }
+
+        private void TimePicker_ValueChanged(object sender, EventArgs e)
+        {
+            ScheduleInterval interval = group.ScheduleBucket[0].Intervals[0];
+            interval.StartTime = new SpecificTime(StartTimePicker.Hour, StartTimePicker.Minute);
+            interval.EndTime = new SpecificTime(EndTimePicker.Hour, EndTimePicker.Minute);
+        }
+
+        /// <summary>
+        /// Shows the box of each list whose "Custom" item is chosen.
+        /// </summary>
+        private void Combo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            CustomPauseTimeBox.Visibility = PauseTimeCombo.SelectedItem is TimeOption { Seconds: 99999 } ? Visibility.Visible : Visibility.Collapsed;
+            CustomUnlockTimeBox.Visibility = UnlockTimeCombo.SelectedItem is TimeOption { Seconds: 99999 } ? Visibility.Visible : Visibility.Collapsed;
+            CustomDailyOpensGoalBox.Visibility = DailyOpenGoalCombo.SelectedItem is OpenGoalOption { Value: 99999 } ? Visibility.Visible : Visibility.Collapsed;
+            CustomPauseMessageBox.Visibility = PauseMessageCombo.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// The custom numbers are parsed with int.Parse, so anything but the digits 0-9 is dropped,
+        /// whether typed or pasted.
+        /// </summary>
+        private void DigitsOnly_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            TextBox box = (TextBox)sender;
+            string sDigits = new string(box.Text.Where(char.IsAsciiDigit).ToArray());
+            if (sDigits != box.Text)
+            {
+                box.Text = sDigits;
+                box.CaretIndex = sDigits.Length;
+            }
+        }
+
+        private void BtnAddSite_Click(object sender, RoutedEventArgs e)
+        {
+            string sSite = NewSiteBox.Text.Trim();
+            if (sSite.Length == 0)
+            {
+                return;
+            }
+            AppLogger.LogInfo("BtnAddSite_Click() - " + sSite);
+            group.BlockedSiteInfo.Add(sSite);
+            NewSiteBox.Clear();
+        }
+
+        private void BtnRemoveSite_Click(object sender, RoutedEventArgs e)
+        {
+            if (SiteList.SelectedItem is string sSite)
+            {
+                AppLogger.LogInfo("BtnRemoveSite_Click() - " + sSite);
+                group.BlockedSiteInfo.Remove(sSite);
+            }
+        }
+
+        private void AppCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            InstalledApp app = (InstalledApp)((FrameworkElement)sender).DataContext;
+            AppLogger.LogInfo("AppCheckBox_Click() - " + app.DisplayName + " " + app.IsSelected);
+            if (app.IsSelected)
+            {
+                group.BlockedAppInfo.Add(app);
+            }
+            else
+            {
+                group.BlockedAppInfo.Remove(app);
+            }
+        }
+
+        private void BtnDelete_Click(object sender, RoutedEventArgs e)
+        {
+            AppLogger.LogInfo("BtnDelete_Click() - " + group.GroupName);
+            GlobalData.PauseShieldInstances.RemoveAt(nIndex);
+            GlobalData.SaveAllData();
+            mainWindow.DetailsContainer.Content = new PauseShieldDetailsView();
+            mainWindow.PauseGroupListView.SelectFirstItem();
+        }
+    }
+}
