@@ -184,7 +184,7 @@ namespace SolriTor
                                             { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
                                 };
 
-                                if ((pauseShield.ScheduleBucket[0].Intervals[0].AlwaysBlock || (pauseShield.AfterDailyOpenGoal && todayOpens >= dailyGoal)))
+                                if ((pauseShield.ScheduleBucket[0].Intervals[0].AlwaysBlock || (pauseShield.AfterDailyOpenGoal && todayOpens >= (dailyGoal == 99999 ? int.Parse(pauseShield.CustomDailyOpensGoal) : dailyGoal))))
                                 {
                                     data2.Add("blocked", "true");
                                 }
@@ -244,7 +244,7 @@ namespace SolriTor
                                             { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
                                     };
 
-                                    if ((pauseShield.ScheduleBucket[0].Intervals[0].AlwaysBlock || (pauseShield.AfterDailyOpenGoal && todayOpens >= dailyGoal)))
+                                    if ((pauseShield.ScheduleBucket[0].Intervals[0].AlwaysBlock || (pauseShield.AfterDailyOpenGoal && todayOpens >= (dailyGoal == 99999 ? int.Parse(pauseShield.CustomDailyOpensGoal) : dailyGoal))))
                                     {
                                         data.Add("blocked", "true");
                                     }
