@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using SolriTor.Controls;
 using SolriTor.Global;
 using SolriTor.Models;
 
@@ -56,24 +54,19 @@ namespace SolriTor.PauseShield
             }
             AppList.ItemsSource = group.BlockedAppInfo.Concat(otherApps).ToList();
 
-            ScheduleInterval interval = group.ScheduleBucket[0].Intervals[0];
-            StartTimePicker.Hour = interval.StartTime.Hour;
-            StartTimePicker.Minute = interval.StartTime.Minute;
-            EndTimePicker.Hour = interval.EndTime.Hour;
-            EndTimePicker.Minute = interval.EndTime.Minute;
-            foreach (TimePickerControl picker in new[] { StartTimePicker, EndTimePicker })
-            {
-                DependencyPropertyDescriptor.FromProperty(TimePickerControl.HourProperty, typeof(TimePickerControl)).AddValueChanged(picker, TimePicker_ValueChanged);
-                DependencyPropertyDescriptor.FromProperty(TimePickerControl.MinuteProperty, typeof(TimePickerControl)).AddValueChanged(picker, TimePicker_ValueChanged);
-            }
+            TimePanel.DataContext = this;
         }
 
-        private void TimePicker_ValueChanged(object sender, EventArgs e)
-        {
-            ScheduleInterval interval = group.ScheduleBucket[0].Intervals[0];
-            interval.StartTime = new SpecificTime(StartTimePicker.Hour, StartTimePicker.Minute);
-            interval.EndTime = new SpecificTime(EndTimePicker.Hour, EndTimePicker.Minute);
-        }
+        /// <summary>
+        /// The schedule's start and end as the time pickers edit them; each change sets a new
+        /// StartTime or EndTime, which keeps the interval's minutes in step.
+        /// </summary>
+        public int StartHour { get => Interval.StartTime.Hour; set => Interval.StartTime = new SpecificTime(value, StartMinute); }
+        public int StartMinute { get => Interval.StartTime.Minute; set => Interval.StartTime = new SpecificTime(StartHour, value); }
+        public int EndHour { get => Interval.EndTime.Hour; set => Interval.EndTime = new SpecificTime(value, EndMinute); }
+        public int EndMinute { get => Interval.EndTime.Minute; set => Interval.EndTime = new SpecificTime(EndHour, value); }
+
+        private ScheduleInterval Interval => group.ScheduleBucket[0].Intervals[0];
 
         /// <summary>
         /// Shows the box of each list whose "Custom" item is chosen.
