@@ -383,6 +383,18 @@ namespace SolriTor
             {
                 if (GlobalData.IsEnabled(psi))
                 {
+                    // The adult list comes first, as in IsURLInBlockedList.
+                    if (psi.BlockAdultWebsites == true)
+                    {
+                        foreach (string sExtraURL in GlobalData.adultWebsites)
+                        {
+                            if (sURL.Contains(sExtraURL.ToLower()))
+                            {
+                                return sExtraURL.ToLower();
+                            }
+                        }
+                    }
+
                     if (psi.WhiteListed == true)
                     { //return the sURL
 
@@ -674,7 +686,7 @@ namespace SolriTor
             try
             {
                 SetForegroundWindow(hWnd);
-                Task.Delay(1);
+                Thread.Sleep(1);
 
                 AppLogger.LogInfo("ReplacedUrl - " + sBlockFilePath + HttpUtility.UrlEncode(sOriginalURL));
 
@@ -708,7 +720,7 @@ namespace SolriTor
             {
                 AppLogger.LogInfo("ReplaceUrlBack() " + sOriginalURL);
                 SetForegroundWindow(Current_hWnd);
-                Task.Delay(1);
+                Thread.Sleep(1);
                 Current_accWindow.set_accValue(Current_objChild, sOriginalURL);
 
                 SetForegroundWindow(Current_hWnd);

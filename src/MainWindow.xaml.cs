@@ -61,20 +61,6 @@ namespace SolriTor
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            var source = VisualTreeHelper.GetDpi(Application.Current.MainWindow);
-            double dpi = source.PixelsPerDip;
-
-            // Since WPF uses device-independent pixels (DIPs),
-            // multiply WPF Width/Height by the scaling factor to get physical pixels
-            double dpiScaleX = source.DpiScaleX;
-            double dpiScaleY = source.DpiScaleY;
-
-            // Width and Height are multiplied by the DPI scale once per Loaded; at 150% scaling
-            // the 1000x650 window becomes 1500x975 DIPs. Loaded can fire again if the window is
-            // reparented, which would scale again.
-            this.Width = this.Width * dpiScaleX;
-            this.Height = this.Height * dpiScaleY;
-
             // Selecting the first group raises ItemSelected, which builds the details view and
             // saves all data, so the placeholder details view set in the constructor is replaced
             // here.
@@ -123,7 +109,7 @@ namespace SolriTor
                 // one nameless entry from shortcuts gets through if no app has a null name.
                 var seen = new HashSet<string>(apps.Select(a => a.DisplayName ?? string.Empty),
                                                StringComparer.OrdinalIgnoreCase);
-                foreach (var s in shortcuts) if (!seen.Contains(s.DisplayName ?? string.Empty)) apps.Add(s);
+                foreach (var s in shortcuts) if (seen.Add(s.DisplayName ?? string.Empty)) apps.Add(s);
 
                 // Sorted by display name after merging so executables and shortcuts appear
                 // interleaved alphabetically rather than in scan order.

@@ -64,25 +64,40 @@ namespace SolriTor
             catch (HttpListenerException ex)
             {
                 AppLogger.LogError($"HttpListener start failed: {ex.Message}");
+                _isRunning = false;
+                return;
             }
             catch (Exception ex)
             {
                 AppLogger.LogError($"Unexpected WebSocket start error: {ex}");
+                _isRunning = false;
+                return;
             }
 
 
             AppLogger.LogInfo("✅ WebSocket server started at ws://localhost:53412/websocket");
             while (_isRunning)
             {
-                var context = await _listener.GetContextAsync();  // Wait until a request is made
-                if (context.Request.IsWebSocketRequest)
+                HttpListenerContext context;
+                try
+                {
+                    context = await _listener.GetContextAsync();  // Wait until a request is made
+                }
+                catch (Exception) when (!_isRunning)
+                {
+                    break; // StopServer closed the listener while it waited
+                }
+                // Only the block page, a local file whose origin browsers send as "null" or
+                // "file://", may talk to the server; other web pages are refused.
+                string sOrigin = context.Request.Headers["Origin"];
+                if (context.Request.IsWebSocketRequest && (sOrigin == null || sOrigin == "null" || sOrigin == "file://"))
                 {
                     var wsContext = await context.AcceptWebSocketAsync(null);
                     HandleWebSocket(wsContext.WebSocket);
                 }
                 else
                 {
-                    context.Response.StatusCode = 400;  // Bad request for non-WebSocket connections
+                    context.Response.StatusCode = 400;  // Bad request for non-WebSocket connections and other origins
                     context.Response.Close();
                 }
             }
@@ -91,21 +106,37 @@ namespace SolriTor
         {
             var buffer = new byte[1024];
 
-            while (socket.State == WebSocketState.Open)
+            try
             {
-                var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                AppLogger.LogInfo($"📩 Message received from webpage: {message}");
+                while (socket.State == WebSocketState.Open)
+                {
+                    // A message longer than the buffer comes in several parts; they are joined
+                    // until its end.
+                    var received = new System.IO.MemoryStream();
+                    WebSocketReceiveResult result;
+                    do
+                    {
+                        result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                        received.Write(buffer, 0, result.Count);
+                    }
+                    while (!result.EndOfMessage);
+                    var message = Encoding.UTF8.GetString(received.ToArray());
+                    AppLogger.LogInfo($"📩 Message received from webpage: {message}");
 
-                // Handle the message and respond based on your logic
-                var response = await HandleWebSocketMessage(message);
+                    // Handle the message and respond based on your logic
+                    var response = await HandleWebSocketMessage(message);
 
-                // Send the response back to the webpage
-                var responseBuffer = Encoding.UTF8.GetBytes(response);
-                await socket.SendAsync(new ArraySegment<byte>(responseBuffer), WebSocketMessageType.Text, true, CancellationToken.None);
+                    // Send the response back to the webpage
+                    var responseBuffer = Encoding.UTF8.GetBytes(response);
+                    await socket.SendAsync(new ArraySegment<byte>(responseBuffer), WebSocketMessageType.Text, true, CancellationToken.None);
+                }
+
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", CancellationToken.None);
             }
-
-            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", CancellationToken.None);
+            finally
+            {
+                socket.Dispose();
+            }
         }
 
         private async Task<string> HandleWebSocketMessage(string text)
@@ -163,6 +194,11 @@ namespace SolriTor
 
 
                                 bool value = IsIdUnlocked(domain);
+                                foreach (var allowed in pauseShield.BlockedSiteInfo)
+                                {
+                                    // A host on the whitelist is never paused, as in App.IsURLInBlockedList.
+                                    value |= allowed.ToLower() == "x.com" ? domain == "x.com" : domain.Contains(allowed.ToLower());
+                                }
 
                                 if (value)
                                 {
@@ -197,7 +233,7 @@ namespace SolriTor
                                 { "todaysOpens", todayOpens.ToString() },
                                 { "patternURL", "*off-whitelist*" },
                                 { "dailyOpenGoal", (dailyGoal == 99999) ? pauseShield.CustomDailyOpensGoal : dailyGoal.ToString() },
-                                { "blocked", (pauseShield.ScheduleBucket[0].Intervals[0].AlwaysBlock ?  "true" : "false") },
+                                { "blocked", (data2.ContainsKey("blocked") ?  "true" : "false") },
                                 { "pauseTimeSeconds", GlobalData.PauseTimes[pauseShield.PauseTimeIndex] == 99999 ? pauseShield.CustomPauseTime : GlobalData.PauseTimes[pauseShield.PauseTimeIndex].ToString() },
                                             { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
                             });
@@ -256,7 +292,7 @@ namespace SolriTor
                                         { "message", pauseShield.PauseMessageIndex == 0 ? pauseShield.CustomPauseMessage :  GlobalData.PauseShieldMessage[pauseShield.PauseMessageIndex]},
                                         { "todaysOpens", todayOpens.ToString() },
                                         { "patternURL", restriction.ToLower() },
-                                        { "blocked", (pauseShield.ScheduleBucket[0].Intervals[0].AlwaysBlock ?  "true" : "false") },
+                                        { "blocked", (data.ContainsKey("blocked") ?  "true" : "false") },
                                          { "dailyOpenGoal",  (dailyGoal == 99999) ? pauseShield.CustomDailyOpensGoal : dailyGoal.ToString() },
                                          { "pauseTimeSeconds", GlobalData.PauseTimes[pauseShield.PauseTimeIndex] == 99999 ? pauseShield.CustomPauseTime : GlobalData.PauseTimes[pauseShield.PauseTimeIndex].ToString() },
                                             { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
@@ -275,11 +311,16 @@ namespace SolriTor
                     var (unlockSeconds, idToUnlock) = GetSecondsToUnlock(domain);
 
                     double currentTimestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                    unlocksById[idToUnlock] = (currentTimestamp, currentTimestamp + unlockSeconds);
+                    // A site that no enabled group pauses is open as it is; nothing is unlocked or
+                    // counted for it.
+                    if (idToUnlock.Length > 0)
+                    {
+                        unlocksById[idToUnlock] = (currentTimestamp, currentTimestamp + unlockSeconds);
 
-                    GlobalData._opens.RegisterAppOpen(idToUnlock.ToLower());
+                        GlobalData._opens.RegisterAppOpen(idToUnlock.ToLower());
 
-                    AppAllowanceService.AllowAppTemporarily(IntPtr.Zero, idToUnlock, unlockSeconds, isWebsite: true);
+                        AppAllowanceService.AllowAppTemporarily(IntPtr.Zero, idToUnlock, unlockSeconds, isWebsite: true);
+                    }
 
                     App.openPanel.Track("websiteUnlocked", new Dictionary<string, object>{
                      {"url", domain }

@@ -107,6 +107,7 @@ namespace SolriTor.Controls
             int h = Parse(HourBox.Text);
             h = (h + 1) % 24;
             Hour = h;
+            HourBox.Text = h.ToString("D2");
         }
 
         private void DecrementHour()
@@ -116,6 +117,7 @@ namespace SolriTor.Controls
             // dividend's sign: 0 steps down to (0-1+24)%24 = 23.
             h = (h - 1 + 24) % 24;
             Hour = h;
+            HourBox.Text = h.ToString("D2");
         }
 
         private void IncrementMinute()
@@ -130,11 +132,12 @@ namespace SolriTor.Controls
                 m = 0;
                 h = (h + 1) % 24;
             }
-            // Hour is set before Minute so that both boxes are rewritten through the change
-            // callbacks. If the value equals the current property value, no callback runs and the
-            // box text stays as typed.
+            // Hour is set before Minute. The boxes are rewritten here too, because no change
+            // callback runs when a value equals the current property value.
             Hour = h;
             Minute = m;
+            HourBox.Text = h.ToString("D2");
+            MinuteBox.Text = m.ToString("D2");
         }
 
         private void DecrementMinute()
@@ -149,6 +152,8 @@ namespace SolriTor.Controls
             }
             Hour = h;
             Minute = m;
+            HourBox.Text = h.ToString("D2");
+            MinuteBox.Text = m.ToString("D2");
         }
 
         private void HourBox_LostFocus(object sender, RoutedEventArgs e)
@@ -175,15 +180,17 @@ namespace SolriTor.Controls
 
         public TimeSpan SelectedTime
         {
-            // This reads the box text rather than the properties, so unclamped typed text such as
-            // 99 passes straight into the TimeSpan.
-            get => new TimeSpan(Parse(HourBox.Text), Parse(MinuteBox.Text), 0);
+            // This reads the box text rather than the properties, clamped as leaving a box
+            // clamps it, so typed text such as 99 still gives a time of day.
+            get => new TimeSpan(Math.Min(23, Math.Max(0, Parse(HourBox.Text))), Math.Min(59, Math.Max(0, Parse(MinuteBox.Text))), 0);
             set
             {
-                // The setter writes text only; the Hour and Minute properties and their bindings
-                // keep their old values.
-                HourBox.Text = Math.Max(0, Math.Min(23, value.Hours)).ToString("D2");
-                MinuteBox.Text = Math.Max(0, Math.Min(59, value.Minutes)).ToString("D2");
+                // The setter writes the Hour and Minute properties, so their bindings follow, and
+                // the text in case a property already held the value.
+                Hour = Math.Max(0, Math.Min(23, value.Hours));
+                Minute = Math.Max(0, Math.Min(59, value.Minutes));
+                HourBox.Text = Hour.ToString("D2");
+                MinuteBox.Text = Minute.ToString("D2");
             }
         }
         private void Box_GotFocus(object sender, RoutedEventArgs e)

@@ -991,8 +991,11 @@ namespace SolriTor
                 int currentDay = (int)DateTime.Now.DayOfWeek;
 
                 // DayOfWeek casts to 0 for Sunday through 6 for Saturday, which matches the
-                // DaysActive indexing. For overnight ranges, only today's flag is checked here,
-                // including after midnight.
+                // DaysActive indexing. The part of an overnight range after midnight belongs to
+                // the day it started on, as in ScheduleInterval.Contains.
+                ScheduleInterval interval = instance.ScheduleBucket[0].Intervals[0];
+                if (interval.StartMinute > interval.EndMinute && DateTime.Now.Hour * 60 + DateTime.Now.Minute < interval.EndMinute)
+                    currentDay = (currentDay + 6) % 7;
                 if (!instance.ScheduleBucket[0].Intervals[0].DaysActive[currentDay])
                     return false; // Not triggering if the day is inactive
 

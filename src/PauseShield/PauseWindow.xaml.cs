@@ -84,9 +84,12 @@ namespace SolriTor.PauseShield
                 }
             });            
 
+            // The over-limit image and the dots of an earlier showing are cleared first.
+            Stones.Source = null;
             if (nApplicationOpens == 999)
             {
                 ApplicationOpens.Text = sAppTitle + " Opens: " + nAppOpenCount.ToString(); ;
+                DotsPanel.Children.Clear();
             }
             else
             {

@@ -165,7 +165,8 @@ namespace SolriTor.Settings
         {
             string appName = "SolriTor";
             string runKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-            string executablePath = Assembly.GetExecutingAssembly().Location;
+            // The running exe; the assembly's own location is a .dll, or empty in a single-file build.
+            string executablePath = System.Environment.ProcessPath;
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(runKeyPath, true))
             {
                 if (shouldLaunch)

@@ -31,7 +31,7 @@ namespace SolriTor.Settings
                 return;
             }
             
-            if (input.Length != 4)
+            if (!System.Text.RegularExpressions.Regex.IsMatch(input, "^[0-9]{4}$"))
             {
                 ErrorMessage.Text = "Invalid passcode. Passcode must be 4 digits.";
                 ErrorMessage.Visibility = Visibility.Visible;

@@ -1,5 +1,8 @@
 using System;
+using System.Net;
+using System.Net.WebSockets;
 using System.Threading;
+using System.Threading.Tasks;
 using SolriTor.Models;
 using SolriTor.Services;
 using Xunit;
@@ -43,6 +46,51 @@ namespace SolriTor.Tests
             Assert.True(server.IsIdUnlocked("youtube"));
             Assert.False(server.IsIdUnlocked("reddit"));
             Assert.False(server.IsIdUnlocked("x.com"));
+        }
+
+        private static async Task<WebSocketState> ConnectFrom(string sOrigin)
+        {
+            using var socket = new ClientWebSocket();
+            socket.Options.SetRequestHeader("Origin", sOrigin);
+            await socket.ConnectAsync(new Uri("ws://localhost:53412/websocket"), CancellationToken.None);
+            return socket.State;
+        }
+
+        [Fact]
+        public async Task Server_TalksOnlyToTheBlockPage()
+        {
+            var server = new WebSocketServerManager();
+            server.StartServer();
+            try
+            {
+                Assert.Equal(WebSocketState.Open, await ConnectFrom("null"));
+                Assert.Equal(WebSocketState.Open, await ConnectFrom("file://"));
+                await Assert.ThrowsAsync<WebSocketException>(() => ConnectFrom("https://example.com"));
+            }
+            finally
+            {
+                server.StopServer();
+            }
+        }
+
+        [Fact]
+        public async Task Server_StartsAgainAfterAPortInUseAndAfterAStop()
+        {
+            var server = new WebSocketServerManager();
+            var otherListener = new HttpListener();
+            otherListener.Prefixes.Add("http://localhost:53412/");
+            otherListener.Start();
+            server.StartServer();
+            otherListener.Close();
+
+            server.StartServer();
+            Assert.Equal(WebSocketState.Open, await ConnectFrom("null"));
+
+            server.StopServer();
+            await Task.Delay(500);
+            server.StartServer();
+            Assert.Equal(WebSocketState.Open, await ConnectFrom("null"));
+            server.StopServer();
         }
 
         [Fact]

@@ -48,6 +48,18 @@ namespace SolriTor.Tests
             // Start after end: the window runs from start to midnight and on to end.
             Assert.True(GlobalData.IsEnabled(Group(true, false, MinutesFromNow(60), MinutesFromNow(30))));
             Assert.False(GlobalData.IsEnabled(Group(true, false, MinutesFromNow(30), MinutesFromNow(-30))));
+
+            // After midnight, the window counts for the day it started on.
+            PauseShieldInstance afterMidnight = Group(true, false, 23 * 60 + 59, MinutesFromNow(1));
+            int nToday = (int)DateTime.Now.DayOfWeek;
+            for (int i = 0; i < 7; i++)
+            {
+                afterMidnight.ScheduleBucket[0].Intervals[0].DaysActive[i] = i == (nToday + 6) % 7;
+            }
+            Assert.True(GlobalData.IsEnabled(afterMidnight));
+            afterMidnight.ScheduleBucket[0].Intervals[0].DaysActive[(nToday + 6) % 7] = false;
+            afterMidnight.ScheduleBucket[0].Intervals[0].DaysActive[nToday] = true;
+            Assert.False(GlobalData.IsEnabled(afterMidnight));
         }
 
         [Fact]
