@@ -455,7 +455,7 @@ namespace SolriTor
                 // Today's counts are dated; once the date has passed, a new day starts at zero.
                 if (GlobalData._opens.Date != startTime.Date)
                 {
-                    GlobalData.LodayTodayOpens();
+                    GlobalData.LoadTodayOpens();
                 }
 
 
@@ -531,7 +531,7 @@ namespace SolriTor
                 return;
             }
             //check blocked apps
-            if (GlobalData.AllInstanesLoaded)
+            if (GlobalData.AllInstancesLoaded)
             {
                 // The blocked-app check runs for any foreground process with a readable image
                 // name, before the browser filter. It runs off the UI thread and only after all

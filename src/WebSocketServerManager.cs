@@ -172,7 +172,7 @@ namespace SolriTor
                                             { "dailyOpenGoal", "0" },
                                             { "patternURL", pattern.ToLower() },
                                             { "pauseTimeSeconds", GlobalData.PauseTimes[pauseShield.PauseTimeIndex] == 99999 ? pauseShield.CustomPauseTime : GlobalData.PauseTimes[pauseShield.PauseTimeIndex].ToString() },
-                                            { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
+                                            { "unlockTimeSeconds", GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex].ToString() }
                                         };
 
                                         data.Add("blocked", "true");
@@ -217,7 +217,7 @@ namespace SolriTor
                                     { "patternURL", "*off-whitelist*" },
                                     { "dailyOpenGoal", (dailyGoal == 99999) ? pauseShield.CustomDailyOpensGoal : dailyGoal.ToString() },
                                      { "pauseTimeSeconds", GlobalData.PauseTimes[pauseShield.PauseTimeIndex] == 99999 ? pauseShield.CustomPauseTime : GlobalData.PauseTimes[pauseShield.PauseTimeIndex].ToString() },
-                                            { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
+                                            { "unlockTimeSeconds", GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex].ToString() }
                                 };
 
                                 if ((pauseShield.ScheduleBucket[0].Intervals[0].AlwaysBlock || (pauseShield.AfterDailyOpenGoal && todayOpens >= (dailyGoal == 99999 ? int.Parse(pauseShield.CustomDailyOpensGoal) : dailyGoal))))
@@ -235,7 +235,7 @@ namespace SolriTor
                                 { "dailyOpenGoal", (dailyGoal == 99999) ? pauseShield.CustomDailyOpensGoal : dailyGoal.ToString() },
                                 { "blocked", (data2.ContainsKey("blocked") ?  "true" : "false") },
                                 { "pauseTimeSeconds", GlobalData.PauseTimes[pauseShield.PauseTimeIndex] == 99999 ? pauseShield.CustomPauseTime : GlobalData.PauseTimes[pauseShield.PauseTimeIndex].ToString() },
-                                            { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
+                                            { "unlockTimeSeconds", GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex].ToString() }
                             });
 
                                 return JsonConvert.SerializeObject(data2);
@@ -277,7 +277,7 @@ namespace SolriTor
                                         { "dailyOpenGoal",  (dailyGoal == 99999) ? pauseShield.CustomDailyOpensGoal : dailyGoal.ToString() },
                                         { "patternURL", restriction.ToLower() },
                                          { "pauseTimeSeconds", GlobalData.PauseTimes[pauseShield.PauseTimeIndex] == 99999 ? pauseShield.CustomPauseTime : GlobalData.PauseTimes[pauseShield.PauseTimeIndex].ToString() },
-                                            { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
+                                            { "unlockTimeSeconds", GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex].ToString() }
                                     };
 
                                     if ((pauseShield.ScheduleBucket[0].Intervals[0].AlwaysBlock || (pauseShield.AfterDailyOpenGoal && todayOpens >= (dailyGoal == 99999 ? int.Parse(pauseShield.CustomDailyOpensGoal) : dailyGoal))))
@@ -295,7 +295,7 @@ namespace SolriTor
                                         { "blocked", (data.ContainsKey("blocked") ?  "true" : "false") },
                                          { "dailyOpenGoal",  (dailyGoal == 99999) ? pauseShield.CustomDailyOpensGoal : dailyGoal.ToString() },
                                          { "pauseTimeSeconds", GlobalData.PauseTimes[pauseShield.PauseTimeIndex] == 99999 ? pauseShield.CustomPauseTime : GlobalData.PauseTimes[pauseShield.PauseTimeIndex].ToString() },
-                                            { "unlockTimeSeconds", GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex].ToString() }
+                                            { "unlockTimeSeconds", GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? (int.Parse(pauseShield.CustomUnlockTime)*60).ToString() : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex].ToString() }
                                     });
                                     return JsonConvert.SerializeObject(data);
                                 }
@@ -380,7 +380,7 @@ namespace SolriTor
 
                         int todayOpens = GlobalData._opens.GetAppOpenCount(sURL);
                         int dailyGoal = GlobalData.openGoalsList[pauseShield.DailyOpenGoalIndex].Value;
-                        int seconds = GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? int.Parse(pauseShield.CustomUnlockTime)*60 : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex];
+                        int seconds = GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? int.Parse(pauseShield.CustomUnlockTime)*60 : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex];
 
                         return (seconds, sURL);
                     }
@@ -404,7 +404,7 @@ namespace SolriTor
 
                                 GlobalData._opens.GetAppOpenCount(restriction.ToLower());
                                 var dailyGoal = GlobalData.openGoalsList[pauseShield.DailyOpenGoalIndex].Value;
-                                int seconds = GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex] == 99999 ? int.Parse(pauseShield.CustomUnlockTime) * 60 : GlobalData.UnlockTimesMinutes[pauseShield.UnlockTimeIndex];
+                                int seconds = GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? int.Parse(pauseShield.CustomUnlockTime) * 60 : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex];
 
                                 return (seconds, restriction.ToLower());
                             }

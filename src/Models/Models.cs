@@ -105,7 +105,7 @@ namespace SolriTor.Models
         public DateTime UnlockTime { get; set; }
 
         /// <summary>
-        /// The Window Handle for this paused instane
+        /// The Window Handle for this paused instance
         /// </summary>
         public IntPtr hWndWindowPaused { get; set; }
 
@@ -581,13 +581,13 @@ namespace SolriTor.Models
             }
         }
 
-        private bool _AlwaysBlock;
+        private bool _alwaysBlock;
         public bool AlwaysBlock
         {
-            get => _AlwaysBlock;
+            get => _alwaysBlock;
             set
             {
-                _AlwaysBlock = value;
+                _alwaysBlock = value;
                 Notify();
             }
         }
@@ -674,7 +674,7 @@ namespace SolriTor.Models
             _label = label;
             _iconName = iconName;
             _alwaysActive = bAlwaysActive; // Set AlwaysActive
-            _AlwaysBlock = bAlwaysBlock; // Set AlwaysBlock
+            _alwaysBlock = bAlwaysBlock; // Set AlwaysBlock
             // The ushort minutes are divided into hour and minute here. The day flags keep their
             // default of all seven true.
             _startTime = new SpecificTime(startMinute / 60, startMinute % 60); // Initialize StartTime from startMinute
@@ -775,14 +775,14 @@ namespace SolriTor
 
             public static DailyAppOpens _opens;
 
-            public static bool AllInstanesLoaded = false;
+            public static bool AllInstancesLoaded = false;
 
             /// <summary>
             /// 99999 is the list item that maps to the "Custom..." label.
             /// </summary>
             public static List<int> PauseTimes { get; } = new List<int> { 0, 5, 10, 20, 30, 45, 60, 90, 120, 180, 300, 99999 };
 
-            public static List<int> UnlockTimesMinutes { get; } = new List<int>
+            public static List<int> UnlockTimesSeconds { get; } = new List<int>
                 {
                     60,
                     120,
@@ -967,11 +967,11 @@ namespace SolriTor
 
                 // This flag is set only after every instance has been added, and before today's
                 // opens load.
-                AllInstanesLoaded = true;
-                LodayTodayOpens();
+                AllInstancesLoaded = true;
+                LoadTodayOpens();
             }
 
-            public static void LodayTodayOpens()
+            public static void LoadTodayOpens()
             {
                 _opens = DailyAppOpensStorage.LoadTodayOpens();
             }

@@ -36,7 +36,7 @@ namespace SolriTor.PauseShield
             EditorPanel.Visibility = Visibility.Visible;
 
             PauseTimeCombo.ItemsSource = GlobalData.PauseTimes.Select(nSeconds => new TimeOption { Seconds = nSeconds }).ToList();
-            UnlockTimeCombo.ItemsSource = GlobalData.UnlockTimesMinutes.Select(nSeconds => new TimeOption { Seconds = nSeconds }).ToList();
+            UnlockTimeCombo.ItemsSource = GlobalData.UnlockTimesSeconds.Select(nSeconds => new TimeOption { Seconds = nSeconds }).ToList();
             DailyOpenGoalCombo.ItemsSource = GlobalData.openGoalsList;
             PauseMessageCombo.ItemsSource = GlobalData.PauseShieldMessage;
 

@@ -62,7 +62,7 @@ namespace SolriTor.PauseShield
         public int PauseTimeIndex { get => _pauseTimeIndex; set => SetField(ref _pauseTimeIndex, value); }
 
         /// <summary>
-        /// Index into GlobalData.UnlockTimesMinutes, whose values are seconds.
+        /// Index into GlobalData.UnlockTimesSeconds.
         /// </summary>
         public int UnlockTimeIndex { get => _unlockTimeIndex; set => SetField(ref _unlockTimeIndex, value); }
 

@@ -60,7 +60,7 @@ namespace ZenKeys.Services
                     nDailyGoal = nDailyGoal == 99999 ? int.Parse(group.CustomDailyOpensGoal) : nDailyGoal;
                     int nPauseSeconds = GlobalData.PauseTimes[group.PauseTimeIndex];
                     nPauseSeconds = nPauseSeconds == 99999 ? int.Parse(group.CustomPauseTime) : nPauseSeconds;
-                    int nUnlockSeconds = GlobalData.UnlockTimesMinutes[group.UnlockTimeIndex];
+                    int nUnlockSeconds = GlobalData.UnlockTimesSeconds[group.UnlockTimeIndex];
                     nUnlockSeconds = nUnlockSeconds == 99999 ? int.Parse(group.CustomUnlockTime) * 60 : nUnlockSeconds;
 
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>

@@ -29,12 +29,12 @@ namespace SolriTor.Tests
             GlobalData._opens = new DailyAppOpens { Date = DateTime.Today };
             GlobalData._opens.RegisterAppOpen("youtube.com");
             GlobalData.SaveAllData();
-            GlobalData.LodayTodayOpens();
+            GlobalData.LoadTodayOpens();
             Assert.Equal(1, GlobalData._opens.GetAppOpenCount("youtube.com"));
 
             GlobalData._opens.Date = DateTime.Today.AddDays(-1);
             GlobalData.SaveAllData();
-            GlobalData.LodayTodayOpens();
+            GlobalData.LoadTodayOpens();
             Assert.Equal(DateTime.Today, GlobalData._opens.Date);
             Assert.Equal(0, GlobalData._opens.GetAppOpenCount("youtube.com"));
         }
@@ -79,7 +79,7 @@ namespace SolriTor.Tests
             Assert.Equal(new[] { "notepad.exe" }, app.RelatedExecutables);
             Assert.Equal((11, 14, 11, 0), (loaded.PauseTimeIndex, loaded.UnlockTimeIndex, loaded.DailyOpenGoalIndex, loaded.PauseMessageIndex));
             Assert.Equal(("Breathe", "7", "3", "4"), (loaded.CustomPauseMessage, loaded.CustomPauseTime, loaded.CustomUnlockTime, loaded.CustomDailyOpensGoal));
-            Assert.True(GlobalData.AllInstanesLoaded);
+            Assert.True(GlobalData.AllInstancesLoaded);
         }
     }
 }
