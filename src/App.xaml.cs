@@ -195,7 +195,7 @@ namespace SolriTor
                 ThreadPool.RegisterWaitForSingleObject(_eventWaitHandle, (state, timedOut) =>
                 {
                     Current?.Dispatcher.BeginInvoke(new Action(BringToForeground));
-                }, null, -1, false);
+                }, null, Timeout.Infinite, false);
             }
             else
             {
@@ -580,7 +580,6 @@ namespace SolriTor
                     return;
 
 
-                string? sValue = accWindow.get_accValue(objChild);
                 string? sName = accWindow.get_accName(objChild);
                 string? sUrl = accWindow.get_accValue(objChild);
 
@@ -784,7 +783,7 @@ namespace SolriTor
                 var uri = new Uri(url);
                 return uri.Host.Replace("www.", "") // removing trailing www
                     .ToLower()
-                    .TrimEnd('\\', '/'); ;
+                    .TrimEnd('\\', '/');
             }
             catch
             {
@@ -798,7 +797,7 @@ namespace SolriTor
         {
             try
             {
-                Guid iid = new Guid("618736E0-3C3D-11CF-810C-00AA00389B71"); //GUID for IAccessible
+                Guid iid = IID_IAccessible;
                 if (AccessibleObjectFromWindow(hWnd, (uint)idObject, ref iid, out IAccessible accWindow) == 0)
                 {
                     string? sValue = accWindow.get_accValue(idChild);

@@ -51,8 +51,7 @@ namespace SolriTor
             AppLogger.LogInfo($"Firefox Installed: {BrowserDetector.IsFirefoxInstalled}");
             PopulateBrowserStatus();
 
-            var newDetailsView = new PauseShieldDetailsView();
-            this.DetailsContainer.Content = newDetailsView;
+            this.DetailsContainer.Content = new PauseShieldDetailsView();
 
             this.PasscodeControl.PasscodeValidated += OnPasscodeValidated;
             this.LockScreen.UnlockRequested += OnUnlockRequested;

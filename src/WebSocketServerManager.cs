@@ -54,7 +54,7 @@ namespace SolriTor
             {
                 _listener = new HttpListener();
 
-                _listener.Prefixes.Add("http://localhost:53412/");
+                _listener.Prefixes.Add(_url);
                 _listener.Prefixes.Add("http://127.0.0.1:53412/");
 
                 _listener.Start();
@@ -177,7 +177,7 @@ namespace SolriTor
 
                                         data.Add("blocked", "true");
 
-                                        AppLogger.LogInfo("Payload BlockAdultWebsites: " + JsonConvert.SerializeObject(data).ToString());
+                                        AppLogger.LogInfo("Payload BlockAdultWebsites: " + JsonConvert.SerializeObject(data));
                                         return JsonConvert.SerializeObject(data);
                                     }
                                 }
@@ -225,7 +225,7 @@ namespace SolriTor
                                     data2.Add("blocked", "true");
                                 }
 
-                                AppLogger.LogInfo("Payload WhiteListed: " + JsonConvert.SerializeObject(data2).ToString());
+                                AppLogger.LogInfo("Payload WhiteListed: " + JsonConvert.SerializeObject(data2));
                                 App.openPanel.Track("websiteBlocked", new Dictionary<string, object>{
                                 { "activePause", "true" },
                                 { "name", url},
@@ -285,7 +285,7 @@ namespace SolriTor
                                         data.Add("blocked", "true");
                                     }
 
-                                    AppLogger.LogInfo("Payload Restricted: " + JsonConvert.SerializeObject(data).ToString());
+                                    AppLogger.LogInfo("Payload Restricted: " + JsonConvert.SerializeObject(data));
                                     App.openPanel.Track("websiteBlocked", new Dictionary<string, object>{
                                         { "activePause", "true" },
                                         { "name", restriction},
@@ -378,8 +378,6 @@ namespace SolriTor
                             continue;
                         }
 
-                        int todayOpens = GlobalData._opens.GetAppOpenCount(sURL);
-                        int dailyGoal = GlobalData.openGoalsList[pauseShield.DailyOpenGoalIndex].Value;
                         int seconds = GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? int.Parse(pauseShield.CustomUnlockTime)*60 : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex];
 
                         return (seconds, sURL);
@@ -402,8 +400,6 @@ namespace SolriTor
                             if (foundMatch)
                             {
 
-                                GlobalData._opens.GetAppOpenCount(restriction.ToLower());
-                                var dailyGoal = GlobalData.openGoalsList[pauseShield.DailyOpenGoalIndex].Value;
                                 int seconds = GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex] == 99999 ? int.Parse(pauseShield.CustomUnlockTime) * 60 : GlobalData.UnlockTimesSeconds[pauseShield.UnlockTimeIndex];
 
                                 return (seconds, restriction.ToLower());

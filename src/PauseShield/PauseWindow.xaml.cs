@@ -88,7 +88,7 @@ namespace SolriTor.PauseShield
             Stones.Source = null;
             if (nApplicationOpens == 999)
             {
-                ApplicationOpens.Text = sAppTitle + " Opens: " + nAppOpenCount.ToString(); ;
+                ApplicationOpens.Text = sAppTitle + " Opens: " + nAppOpenCount.ToString();
                 DotsPanel.Children.Clear();
             }
             else
@@ -140,7 +140,6 @@ namespace SolriTor.PauseShield
             // The button shows the full pause length before any countdown starts.
             UpdateButtonText();
             Show();
-            Task.Delay(5);
         }
 
         private void Window_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -216,8 +215,7 @@ namespace SolriTor.PauseShield
 
         private void UpdateButtonText()
         {
-            string sNewButtonText = string.Format(BaseButtonText, nUnlockSeconds);
-            BtnUnlock.Content = sNewButtonText;
+            BtnUnlock.Content = string.Format(BaseButtonText, nUnlockSeconds);
         }
 
         private void PerformAction()

@@ -42,8 +42,7 @@ namespace SolriTor.Settings
 
         public GlobalSettingsViewModel()
         {
-            int iLockSettingsTimeSeconds = 0;
-            SelectedTimeIndex = iLockSettingsTimeSeconds; // default to the first item
+            SelectedTimeIndex = 0; // default to the first item
             bLaunchAtLogin = true;
         }
 
