@@ -220,8 +220,7 @@ namespace SolriTor
                 "YOUR_CLIENT_SECRET"
             );
 
-            //track your AppStarted event. When called without an email,
-            //it uses an anonymous ID:
+            // The AppStarted event is tracked under the anonymous id.
             openPanel.LoadOrCreateAnonymousId();
             openPanel.Identify();
             openPanel.Track("AppStarted", new Dictionary<string, object>

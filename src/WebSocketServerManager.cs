@@ -43,7 +43,7 @@ namespace SolriTor
         }
 
 
-        // Then, implement the public method to start the HTTP listener
+        // Starts the HTTP listener and serves WebSocket requests until StopServer
         public async void StartServer()
         {
             if (_isRunning)
@@ -123,7 +123,7 @@ namespace SolriTor
                     var message = Encoding.UTF8.GetString(received.ToArray());
                     AppLogger.LogInfo($"📩 Message received from webpage: {message}");
 
-                    // Handle the message and respond based on your logic
+                    // Handle the message and work out the response
                     var response = await HandleWebSocketMessage(message);
 
                     // Send the response back to the webpage
@@ -150,7 +150,7 @@ namespace SolriTor
                 }
 
 
-                if (message.Type == "getConfig") // Assuming the message contains a Type property to differentiate message types
+                if (message.Type == "getConfig") // Type tells the message types apart
                 {
                     AppLogger.LogInfo($"📌 getConfig received for URL: {message.Url}");
 

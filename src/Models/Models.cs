@@ -393,7 +393,7 @@ namespace SolriTor.Models
                         string type = (payload as dynamic)?.type;
                         object actualPayload = (payload as dynamic)?.payload;
 
-                        // Combine into the structure OpenPanel might expect: { "type": "track", "payload": { ... } }
+                        // The request body has the form { "type": "track", "payload": { ... } }
                         var requestBody = new
                         {
                             type = type,
@@ -959,7 +959,7 @@ namespace SolriTor
                 // Clear current data before loading from storage
                 PauseShieldInstances.Clear();
 
-                // Make sure you are adding loaded instances back to your ObservableCollection
+                // The loaded instances go back into the ObservableCollection
                 foreach (var instance in loadedData)
                 {
                     PauseShieldInstances.Add(instance);
